@@ -16,16 +16,29 @@ Frames(20);
 Changes();
 
 Console.WriteLine("> A left click at the enemy in front.");
-Mouse.current.leftButton.Press();
-Frames(1);
-Mouse.current.leftButton.Release();
+Click();
 Frames(10);
+Changes();
+
+Console.WriteLine("> After the recoil, the local player turns left to the other player and clicks.");
+Frames(70);
+round.Local.transform.rotation = Quaternion.AngleAxis(-90f, Vector3.up);
+Click();
+Frames(10);
+Console.WriteLine($"  {round.Other.playerUsername}'s health: {round.Other.health}");
 Changes();
 
 Console.WriteLine("> The stance key is let go.");
 Keyboard.current[Key.LeftAlt].Release();
 Frames(20);
 Changes();
+
+void Click()
+{
+    Mouse.current.leftButton.Press();
+    Frames(1);
+    Mouse.current.leftButton.Release();
+}
 
 void Frames(int count)
 {
@@ -42,6 +55,9 @@ void Changes()
             Console.WriteLine($"  sound {clip.name}, volume {volume}");
         source.oneShots.Clear();
     }
+    foreach (var noise in RoundManager.Instance.noises)
+        Console.WriteLine($"  noise at {noise.position}, range {noise.range}");
+    RoundManager.Instance.noises.Clear();
     foreach ((string name, ulong target, byte[] bytes) in round.Net.CustomMessagingManager.Outbox)
         Console.WriteLine($"  message {name} to client {target}: {BitConverter.ToString(bytes)}");
     round.Net.CustomMessagingManager.Outbox.Clear();

@@ -31,13 +31,8 @@ namespace GameNetcodeStuff
             isClimbingLadder, inSpecialMenu, performingEmote, isInHangarShipRoom, isFallingFromJump;
         public float fallValue, fallValueUncapped;
         public bool updatePositionForNewlyJoinedClient;
-        // Damage sent by other players, carried out a frame later as a network call is.
-        private readonly Queue<int> damageFromOthers = new();
-
         private void Update()
         {
-            while (damageFromOthers.Count > 0)
-                DamagePlayer(damageFromOthers.Dequeue());
             // The owner moves its player: a jump's fall value lifts it and gravity brings it back down.
             if (NetworkObject.IsOwner && (fallValue > 0f || !thisController.isGrounded))
             {
@@ -57,8 +52,9 @@ namespace GameNetcodeStuff
             isPlayerDead |= health == 0;
         }
 
+        // Carried out as a network call is: on the next frame.
         public void DamagePlayerFromOtherClientServerRpc(int damageAmount, Vector3 hitDirection, int playerWhoHit) =>
-            damageFromOthers.Enqueue(damageAmount);
+            Engine.nextFrame.Add(() => DamagePlayer(damageAmount));
 
         public bool AllowPlayerDeath() => StartOfRound.Instance.allowPlayerDeath;
 

@@ -121,12 +121,18 @@ namespace UnityEngine
     public static class Engine
     {
         internal static readonly List<IEnumerator> routines = new();
+        // What the stand-ins carry out at the start of the next frame, such as a network call.
+        internal static readonly List<Action> nextFrame = new();
 
         public static void Step(float deltaTime = 1f / 60f)
         {
             Time.frameCount++;
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
+            Action[] due = nextFrame.ToArray();
+            nextFrame.Clear();
+            foreach (Action action in due)
+                action();
             foreach (MonoBehaviour behaviour in Live<MonoBehaviour>())
                 Send(behaviour, "Update");
             foreach (IEnumerator routine in routines.ToArray())
