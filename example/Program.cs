@@ -1,8 +1,11 @@
 // The host's part: loads the plug-in as the mod loader does, then plays a short round on the stand-ins and prints
 // the plug-in's log and what changed.
 using System;
+using System.Linq;
 using BepInEx.Bootstrap;
 using CombatMode;
+using Unity.Collections;
+using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
@@ -16,8 +19,10 @@ Frames(20);
 Changes();
 
 Console.WriteLine("> A left click at the enemy in front.");
+Vector3 enemyWas = round.Enemy.transform.position;
 Click();
-Frames(10);
+Frames(20);
+Console.WriteLine($"  {round.Enemy.enemyType.enemyName} pushed back from {enemyWas} to {round.Enemy.transform.position}");
 Changes();
 
 Console.WriteLine("> After the recoil, the local player turns left to the other player and clicks.");
@@ -28,10 +33,35 @@ Frames(10);
 Console.WriteLine($"  {round.Other.playerUsername}'s health: {round.Other.health}");
 Changes();
 
+Console.WriteLine("> Client 1 sends its player's stance, punch and a hit on the local player, with damage and knockback.");
+CustomMessagingManager messaging = round.Net.CustomMessagingManager;
+messaging.Deliver("Alrora.CombatMode.Stance", 1, Message(1, 1));
+messaging.Deliver("Alrora.CombatMode.Punch", 1, Message(1, 0));
+Frames(6);
+messaging.Deliver("Alrora.CombatMode.Hit", 1, Message(1, -2)); // -2: the flesh hit, as on a player that cannot die
+round.Local.DamagePlayerFromOtherClientServerRpc(1, Vector3.right, 1);
+Vector3 localWas = round.Local.transform.position;
+messaging.Deliver("Alrora.CombatMode.Knockback", 1, Message(100, push: new Vector3(1.5f, 0f, 0f)));
+Frames(40);
+Console.WriteLine($"  {round.Local.playerUsername} pushed from {localWas} to {round.Local.transform.position}");
+Changes();
+
 Console.WriteLine("> The stance key is let go.");
 Keyboard.current[Key.LeftAlt].Release();
 Frames(20);
 Changes();
+
+// A message as a peer's plug-in writes it: a player id and a value, or an object id and a push.
+static byte[] Message(ulong id, int value = 0, Vector3 push = default)
+{
+    using var writer = new FastBufferWriter(20, Allocator.Temp);
+    writer.WriteValueSafe(in id);
+    if (push == Vector3.zero)
+        writer.WriteValueSafe(in value);
+    else
+        writer.WriteValueSafe(in push);
+    return writer.ToArray();
+}
 
 void Click()
 {
@@ -49,10 +79,10 @@ void Frames(int count)
 // What was played and sent since the last look.
 void Changes()
 {
-    foreach (AudioSource source in round.Local.itemAudio.gameObject.GetComponents<AudioSource>())
+    foreach (AudioSource source in new[] { round.Local, round.Other }.SelectMany(p => p.itemAudio.gameObject.GetComponents<AudioSource>()))
     {
         foreach ((AudioClip clip, float volume) in source.oneShots)
-            Console.WriteLine($"  sound {clip.name}, volume {volume}");
+            Console.WriteLine($"  sound {clip.name} at {source.transform.parent.name}, volume {volume}");
         source.oneShots.Clear();
     }
     foreach (var noise in RoundManager.Instance.noises)

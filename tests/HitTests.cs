@@ -8,15 +8,6 @@ namespace CombatMode.Tests;
 
 public class HitTests
 {
-    // In the stance, a click, then the frames until the hit check has run.
-    private static void Punch()
-    {
-        Host.Hold(true);
-        Host.Frames(1);
-        Host.Click();
-        Host.Frames(6);
-    }
-
     private static AudioSource HitSource(Round round) => round.Local.itemAudio.gameObject.GetComponents<AudioSource>()[2];
 
     private static int HitValue(Round round)
@@ -31,7 +22,7 @@ public class HitTests
     public void A_punch_hits_the_enemy_in_front_with_recoil_sound_message_and_noise()
     {
         Round round = Host.NewRound();
-        Punch();
+        Host.Punch();
         Assert.Equal(2, round.Enemy.enemyHP);
         Assert.Equal(1, Host.Count("Punch hit enemy Beetle: HP 3 -> 2"));
         Assert.Equal(("HitPlayer", 1f), HitSource(round).oneShots.Select(s => (s.clip.name, s.volume)).Single());
@@ -56,7 +47,7 @@ public class HitTests
     {
         Round round = Host.NewRound();
         round.Scenery("Wall", 8, "Wood", new Vector3(0f, 1.5f, 0.35f), new Vector3(2f, 3f, 0.1f));
-        Punch();
+        Host.Punch();
         Assert.Equal(3, round.Enemy.enemyHP);
         Assert.Equal(1, Host.Count("Punch hit scenery: Wall"));
         Assert.Equal(new[] { ("HitPlayer", 1f), ("HitWood", 0.6f) }, HitSource(round).oneShots.Select(s => (s.clip.name, s.volume)));
@@ -92,7 +83,7 @@ public class HitTests
             Round round = Host.NewRound();
             setup(round);
             Vector3 enemyAt = round.Enemy.transform.position;
-            Punch();
+            Host.Punch();
             Host.Frames(10);
             Assert.Equal(hp, round.Enemy.enemyHP);
             Assert.Equal(feedback, CombatState.Get(round.Local).InRecoil);
@@ -110,7 +101,7 @@ public class HitTests
             Round round = Host.NewRound();
             StartOfRound.Instance.allowPlayerDeath = allowed;
             round.Local.transform.rotation = Quaternion.AngleAxis(-90f, Vector3.up); // toward the other player
-            Punch();
+            Host.Punch();
             Assert.Equal(100, round.Other.health); // the server call is carried out on the next frame
             Host.Frames(1);
             Assert.Equal(allowed ? 99 : 100, round.Other.health);

@@ -36,6 +36,7 @@ internal static class Host
         Mouse.current.leftButton.Release();
         var round = new Round(asHost);
         Engine.Step(5f);
+        Engine.Step();
         log.GetStringBuilder().Clear();
         return round;
     }
@@ -54,6 +55,15 @@ internal static class Host
         Mouse.current.leftButton.Press();
         Engine.Step();
         Mouse.current.leftButton.Release();
+    }
+
+    // In the stance, a click, then the frames until the hit check has run.
+    public static void Punch()
+    {
+        Hold(true);
+        Frames(1);
+        Click();
+        Frames(6);
     }
 
     public static void Frames(int count)
