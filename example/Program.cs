@@ -13,15 +13,19 @@ Chainloader.Load<Plugin>();
 var round = new Round();
 Engine.Step();
 
+Console.WriteLine($"  right hand from its shoulder, at rest: {RightHand()}");
 Console.WriteLine("> The local player holds the stance key.");
 Keyboard.current[Key.LeftAlt].Press();
 Frames(20);
+Console.WriteLine($"  right hand from its shoulder, in the guard: {RightHand()}");
 Changes();
 
 Console.WriteLine("> A left click at the enemy in front.");
 Vector3 enemyWas = round.Enemy.transform.position;
 Click();
-Frames(20);
+Frames(6);
+Console.WriteLine($"  right hand from its shoulder, at the punch: {RightHand()}");
+Frames(14);
 Console.WriteLine($"  {round.Enemy.enemyType.enemyName} pushed back from {enemyWas} to {round.Enemy.transform.position}");
 Changes();
 
@@ -61,6 +65,12 @@ static byte[] Message(ulong id, int value = 0, Vector3 push = default)
     else
         writer.WriteValueSafe(in push);
     return writer.ToArray();
+}
+
+Vector3 RightHand()
+{
+    Transform[] bones = round.Local.thisPlayerModel.bones;
+    return bones.First(b => b.name == "hand.R").position - bones.First(b => b.name == "arm.R_upper").position;
 }
 
 void Click()
