@@ -37,7 +37,7 @@ Frames(10);
 Console.WriteLine($"  {round.Other.playerUsername}'s health: {round.Other.health}");
 Changes();
 
-Console.WriteLine("> Client 1 sends its player's stance, punch and a hit on the local player, with damage and knockback.");
+Console.WriteLine("> Client 1 sends its player's stance, punch and hit; the hit lands on the local player as damage and a knockback.");
 CustomMessagingManager messaging = round.Net.CustomMessagingManager;
 messaging.Deliver("Alrora.CombatMode.Stance", 1, Message(1, 1));
 messaging.Deliver("Alrora.CombatMode.Punch", 1, Message(1, 0));

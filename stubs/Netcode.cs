@@ -10,12 +10,12 @@ using UnityEngine;
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid, None, Temp }
+    public enum Allocator { Temp }
 }
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, Reliable }
+    public enum NetworkDelivery { Reliable }
 
     // The host sets it up: as host, IsServer with LocalClientId 0; as a client, its own id.
     public class NetworkManager

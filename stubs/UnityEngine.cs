@@ -329,7 +329,7 @@ namespace UnityEngine.AI
 
 namespace UnityEngine.InputSystem
 {
-    public enum Key { None, LeftAlt }
+    public enum Key { LeftAlt }
 
     // The host presses and releases; a press counts as this frame's in the next frame stepped.
     public class ButtonControl
