@@ -31,6 +31,7 @@ namespace GameNetcodeStuff
             isClimbingLadder, inSpecialMenu, performingEmote, isInHangarShipRoom, isFallingFromJump;
         public float fallValue, fallValueUncapped;
         public bool updatePositionForNewlyJoinedClient;
+
         private void Update()
         {
             // The owner moves its player: a jump's fall value lifts it and gravity brings it back down.
