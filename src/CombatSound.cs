@@ -57,11 +57,11 @@ namespace CombatMode
             // table.
             if (surface >= 0 && surface < round.footstepSurfaces.Length)
             {
-                AudioClip surfaceSob = round.footstepSurfaces[surface].hitSurfaceSFX;
-                if (surfaceSob != null)
+                AudioClip surfaceSfx = round.footstepSurfaces[surface].hitSurfaceSFX;
+                if (surfaceSfx != null)
                 {
-                    source.PlayOneShot(surfaceSob, 0.6f);
-                    WalkieTalkie.TransmitOneShotAudio(source, surfaceSob, 0.6f);
+                    source.PlayOneShot(surfaceSfx, 0.6f);
+                    WalkieTalkie.TransmitOneShotAudio(source, surfaceSfx, 0.6f);
                 }
             }
         }
