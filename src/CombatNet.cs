@@ -27,9 +27,9 @@ internal static class CombatNet
         registeredOn = mgr;
         if (mgr == null)
             return;
-        mgr.RegisterNamedMessageHandler(StanceMsg, (_, r) => Receive(StanceMsg, _, r));
-        mgr.RegisterNamedMessageHandler(PunchMsg, (_, r) => Receive(PunchMsg, _, r));
-        mgr.RegisterNamedMessageHandler(HitMsg, (_, r) => Receive(HitMsg, _, r));
+        mgr.RegisterNamedMessageHandler(StanceMsg, (sender, reader) => Receive(StanceMsg, sender, reader));
+        mgr.RegisterNamedMessageHandler(PunchMsg, (sender, reader) => Receive(PunchMsg, sender, reader));
+        mgr.RegisterNamedMessageHandler(HitMsg, (sender, reader) => Receive(HitMsg, sender, reader));
         mgr.RegisterNamedMessageHandler(KnockbackMsg, ReceiveKnockback);
     }
 
