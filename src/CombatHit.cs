@@ -17,7 +17,7 @@ internal static class CombatHit
 
     // The layers the punch sphere reaches; room and collider hits are
     // skipped below and only count as scenery.
-    private const int HitMask = (1 << 3) | (1 << 6) | (1 << 8) | (1 << 11) |
+    private const int HitMask = (1 << 3) | (1 << 6) | (1 << RoomLayer) | (1 << CollidersLayer) |
                                 (1 << 19) | (1 << 21) | (1 << 23) | (1 << 30);
     private const int RoomLayer = 8;
     private const int CollidersLayer = 11;
