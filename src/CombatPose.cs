@@ -95,7 +95,7 @@ namespace CombatMode
 
             // Both arms read this one snapshot, so body and first-person arms stay in step within
             // a frame.
-            var act = new RightArm
+            var act = new ArmAction
             {
                 Punch   = state.PunchAmount,
                 Recoil  = state.RecoilAmount,
@@ -114,7 +114,7 @@ namespace CombatMode
         /// Third-person pose: lower the hips while keeping each foot and toe where the animator put it,
         /// lean the chest forward and raise both arms into the guard.
         /// </summary>
-        private static void PoseBody(PlayerControllerB player, Rig rig, float w, RightArm right)
+        private static void PoseBody(PlayerControllerB player, Rig rig, float w, ArmAction right)
         {
             Transform body = player.thisPlayerBody;
             Vector3 forward = body.forward;
@@ -156,7 +156,7 @@ namespace CombatMode
 
             // The left arm gets no punch or recoil of its own and only yields by the right arm's
             // recoil amount.
-            ArmGuard(rig.ArmL, forward, rightDir, up, -1f, new RightArm { Yield = right.Recoil }, w);
+            ArmGuard(rig.ArmL, forward, rightDir, up, -1f, new ArmAction { Yield = right.Recoil }, w);
             ArmGuard(rig.ArmR, forward, rightDir, up, 1f, right, w);
         }
 
@@ -174,7 +174,7 @@ namespace CombatMode
         /// Guard stance: both arms up and in front. The right arm punches forward and recoils after a hit;
         /// the left arm yields while the right one recoils.
         /// </summary>
-        private static void ArmGuard(Limb arm, Vector3 forward, Vector3 right, Vector3 up, float side, RightArm act, float w)
+        private static void ArmGuard(Limb arm, Vector3 forward, Vector3 right, Vector3 up, float side, ArmAction act, float w)
         {
             if (!arm.Valid) return;
 
@@ -209,7 +209,7 @@ namespace CombatMode
         /// Shared wrist/hand finish for any arm pose: straighten the wrist, spread the fingers, shake on
         /// recoil.
         /// </summary>
-        private static void PoseHand(Limb arm, RightArm act, float w, Vector3 up)
+        private static void PoseHand(Limb arm, ArmAction act, float w, Vector3 up)
         {
             // The order matters: the wrist is straightened first, then laid flat and opened, and
             // the shake is added on top of the result.
@@ -273,7 +273,7 @@ namespace CombatMode
         /// <summary>
         /// Wrist shake on recoil: a rotation about the forearm axis that fades over RecoilDuration.
         /// </summary>
-        private static void ShakeWrist(Limb arm, RightArm act, float w)
+        private static void ShakeWrist(Limb arm, ArmAction act, float w)
         {
             if (act.Shake <= 0f) return;
 
@@ -444,14 +444,14 @@ namespace CombatMode
         /// First-person arms: a relaxed, less aggressive guard than the body's: hands up and
         /// in front of the face, not blocking the FOV.
         /// </summary>
-        private static void PoseFirstPersonArms(PlayerControllerB player, Rig rig, float w, RightArm right)
+        private static void PoseFirstPersonArms(PlayerControllerB player, Rig rig, float w, ArmAction right)
         {
             Transform cam = player.gameplayCamera.transform;
-            FirstPersonArm(rig.ArmL, cam, -1f, new RightArm { Yield = right.Recoil }, w);
+            FirstPersonArm(rig.ArmL, cam, -1f, new ArmAction { Yield = right.Recoil }, w);
             FirstPersonArm(rig.ArmR, cam, 1f, right, w);
         }
 
-        private static void FirstPersonArm(Limb arm, Transform cam, float side, RightArm act, float w)
+        private static void FirstPersonArm(Limb arm, Transform cam, float side, ArmAction act, float w)
         {
             if (!arm.Valid) return;
 
@@ -483,7 +483,7 @@ namespace CombatMode
         /// <summary>
         /// All the animation state for the ~0.37s punch + ~1.1s recoil "shake" animation.
         /// </summary>
-        private struct RightArm
+        private struct ArmAction
         {
             public float Punch;
             public float Recoil;
