@@ -4,7 +4,6 @@ using System;
 using System.Linq;
 using BepInEx.Bootstrap;
 using CombatMode;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -39,13 +38,13 @@ Changes();
 
 Console.WriteLine("> Client 1 sends its player's stance, punch and hit; the hit lands on the local player as damage and a knockback.");
 CustomMessagingManager messaging = round.Net.CustomMessagingManager;
-messaging.Deliver("Alrora.CombatMode.Stance", 1, Message(1, 1));
-messaging.Deliver("Alrora.CombatMode.Punch", 1, Message(1, 0));
+messaging.Deliver("Alrora.CombatMode.Stance", 1, Round.Message(1, 1));
+messaging.Deliver("Alrora.CombatMode.Punch", 1, Round.Message(1, 0));
 Frames(6);
-messaging.Deliver("Alrora.CombatMode.Hit", 1, Message(1, -2)); // -2: the flesh hit, as on a player that cannot die
+messaging.Deliver("Alrora.CombatMode.Hit", 1, Round.Message(1, -2)); // -2: the flesh hit, as on a player that cannot die
 round.Local.DamagePlayerFromOtherClientServerRpc(1, Vector3.right, 1);
 Vector3 localWas = round.Local.transform.position;
-messaging.Deliver("Alrora.CombatMode.Knockback", 1, Message(100, push: new Vector3(1.5f, 0f, 0f)));
+messaging.Deliver("Alrora.CombatMode.Knockback", 1, Round.Message(100, push: new Vector3(1.5f, 0f, 0f)));
 Frames(40);
 Console.WriteLine($"  {round.Local.playerUsername} pushed from {localWas} to {round.Local.transform.position}");
 Changes();
@@ -54,18 +53,6 @@ Console.WriteLine("> The stance key is let go.");
 Keyboard.current[Key.LeftAlt].Release();
 Frames(20);
 Changes();
-
-// A message as a peer's plug-in writes it: a player id and a value, or an object id and a push.
-static byte[] Message(ulong id, int value = 0, Vector3 push = default)
-{
-    using var writer = new FastBufferWriter(20, Allocator.Temp);
-    writer.WriteValueSafe(in id);
-    if (push == Vector3.zero)
-        writer.WriteValueSafe(in value);
-    else
-        writer.WriteValueSafe(in push);
-    return writer.ToArray();
-}
 
 Vector3 RightHand()
 {

@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using GameNetcodeStuff;
+using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
@@ -51,6 +52,18 @@ public class Round
         var go = new GameObject(name) { layer = layer, tag = tag };
         go.transform.position = position;
         return Box(go, Vector3.zero, size);
+    }
+
+    // A message as a peer's plug-in writes it: a player id and a value, or an object id and a push.
+    public static byte[] Message(ulong id, int value = 0, Vector3 push = default)
+    {
+        using var writer = new FastBufferWriter(20, Allocator.Temp);
+        writer.WriteValueSafe(in id);
+        if (push == Vector3.zero)
+            writer.WriteValueSafe(in value);
+        else
+            writer.WriteValueSafe(in push);
+        return writer.ToArray();
     }
 
     private static FootstepSurface Surface(string tag) =>

@@ -1,5 +1,4 @@
 using System.Linq;
-using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -11,39 +10,28 @@ public class NetTests
     private const string Stance = "Alrora.CombatMode.Stance", Punch = "Alrora.CombatMode.Punch", Hit = "Alrora.CombatMode.Hit";
     private const string Knockback = "Alrora.CombatMode.Knockback";
 
-    private static byte[] Message(ulong id, int value = 0, Vector3 push = default)
-    {
-        using var writer = new FastBufferWriter(20, Allocator.Temp);
-        writer.WriteValueSafe(in id);
-        if (push == Vector3.zero)
-            writer.WriteValueSafe(in value);
-        else
-            writer.WriteValueSafe(in push);
-        return writer.ToArray();
-    }
-
     [Fact]
     public void Messages_from_a_peer_change_its_player_and_are_passed_on_to_the_other_client_alone()
     {
         Round round = Host.NewRound();
         round.Net.ConnectedClientsIds.Add(2);
         CustomMessagingManager messaging = round.Net.CustomMessagingManager;
-        messaging.Deliver(Stance, 1, Message(0, 1)); // about the local player
-        messaging.Deliver(Stance, 1, Message(7, 1)); // about a player not in the round
+        messaging.Deliver(Stance, 1, Round.Message(0, 1)); // about the local player
+        messaging.Deliver(Stance, 1, Round.Message(7, 1)); // about a player not in the round
         Assert.False(CombatState.Get(round.Local).Active);
         Assert.Empty(messaging.Outbox);
 
         CombatState state = CombatState.Get(round.Other);
-        messaging.Deliver(Stance, 1, Message(1, 1));
+        messaging.Deliver(Stance, 1, Round.Message(1, 1));
         Assert.True(state.Active);
-        messaging.Deliver(Punch, 1, Message(1));
+        messaging.Deliver(Punch, 1, Round.Message(1));
         Assert.True(state.Busy);
         Host.Frames(6);
         Assert.False(state.ReadyToCheckHit);
-        messaging.Deliver(Hit, 1, Message(1, 1));
+        messaging.Deliver(Hit, 1, Round.Message(1, 1));
         Assert.True(state.InRecoil);
         Assert.Equal(new[] { (Stance, 2UL), (Punch, 2UL), (Hit, 2UL) }, messaging.Outbox.Select(m => (m.name, m.target)));
-        Assert.Equal(Message(1, 1), messaging.Outbox[2].bytes);
+        Assert.Equal(Round.Message(1, 1), messaging.Outbox[2].bytes);
         Assert.Equal(new[] { "ShovelSwing", "HitPlayer", "HitWood" },
             round.Other.itemAudio.gameObject.GetComponents<AudioSource>().SelectMany(s => s.oneShots).Select(s => s.clip.name));
     }
@@ -52,7 +40,7 @@ public class NetTests
     public void A_knockback_for_the_local_player_moves_it_flat_along_the_push_and_hops()
     {
         Round round = Host.NewRound();
-        round.Net.CustomMessagingManager.Deliver(Knockback, 1, Message(100, push: new Vector3(0f, 0f, 1.5f)));
+        round.Net.CustomMessagingManager.Deliver(Knockback, 1, Round.Message(100, push: new Vector3(0f, 0f, 1.5f)));
         Assert.True(round.Local.isFallingFromJump);
         Host.Frames(10);
         Vector3 at = round.Local.transform.position;
@@ -67,7 +55,7 @@ public class NetTests
     public void Knockback_goes_to_the_owner_is_off_at_distance_zero_and_a_client_sends_to_the_server_only()
     {
         Round round = Host.NewRound();
-        byte[] push = Message(101, push: new Vector3(1.5f, 0f, 0f));
+        byte[] push = Round.Message(101, push: new Vector3(1.5f, 0f, 0f));
         round.Net.CustomMessagingManager.Deliver(Knockback, 2, push);
         var (name, target, bytes) = round.Net.CustomMessagingManager.Outbox.Single();
         Assert.Equal((Knockback, 1UL), (name, target));
