@@ -147,7 +147,7 @@ namespace UnityEngine
         // A new scene: every object not kept with DontDestroyOnLoad is gone.
         public static void NewScene() => GameObject.live.RemoveAll(go => !go.kept);
 
-        internal static List<T> Live<T>() => GameObject.live.ToList().SelectMany(go => go.components.OfType<T>()).ToList();
+        internal static List<T> Live<T>() => GameObject.live.SelectMany(go => go.components.OfType<T>()).ToList();
 
         // Calls the message through the declared method, so that patches on it run.
         internal static void Send(Component component, string message) =>
